@@ -37,7 +37,7 @@ namespace Fenberex.EvraLio
                 if (ZipEnt.IsDirectory)
                 {
                     szEntryName = Path.GetDirectoryName(ZipEnt.Name);
-                    szExtractPath = Path.Combine(szExtractPath, szEntryName);
+                    szExtractPath = Path.Combine(szBaseExtractPath, szEntryName);
 
                     if (!IsInsideFolder(szBaseExtractPath, szExtractPath))
                     {
@@ -54,8 +54,8 @@ namespace Fenberex.EvraLio
 
                 if (ZipEnt.IsFile)
                 {
-                    szEntryName = Path.GetFileName(ZipEnt.Name);
-                    string szFilePath = Path.Combine(szExtractPath, szEntryName);
+                    szEntryName = ZipEnt.Name;
+                    string szFilePath = Path.Combine(szBaseExtractPath, szEntryName);
                     if (!IsInsideFolder(szBaseExtractPath, szFilePath))
                     {
                         bRes = false;

@@ -49,7 +49,13 @@ namespace Fenberex.EvraLio.Tests
             get { return ((IPEndPoint)m_oListener.LocalEndpoint).Port; }
         }
 
-        public void WriteRegistry(string a_szSubmitURL, string a_szProxyServer, int a_iProxyPort)
+        /// <summary>SubmitURL on the server of this run.</summary>
+        public string SubmitURL
+        {
+            get { return string.Format("http://127.0.0.1:{0}/agent/submit", Port); }
+        }
+
+        public void WriteRegistry(string a_szSubmitURL, string a_szProxyServer = "", int a_iProxyPort = 0)
         {
             string szKeyPath = Path.Combine(m_szRoot, "registry", "LocalMachine", "software", "telvero", "agent");
             Directory.CreateDirectory(szKeyPath);

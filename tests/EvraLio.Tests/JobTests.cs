@@ -16,7 +16,7 @@ namespace Fenberex.EvraLio.Tests
         {
             using (EvraLioRun oRun = new EvraLioRun())
             {
-                oRun.WriteRegistry(string.Format("http://127.0.0.1:{0}/agent/submit", oRun.Port), "", 0);
+                oRun.WriteRegistry(oRun.SubmitURL);
                 Dictionary<string, byte[]> aPackage = Directory.GetFiles(oRun.m_szAgentPath).ToDictionary(Path.GetFileName, File.ReadAllBytes);
                 aPackage.Add(Path.GetFileName(EvraLioRun.ENGINE_PATH), File.ReadAllBytes(EvraLioRun.ENGINE_PATH));
                 oRun.m_aUpdateZip = EvraLioRun.Zip(aPackage);
