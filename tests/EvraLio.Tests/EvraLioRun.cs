@@ -101,10 +101,14 @@ namespace Fenberex.EvraLio.Tests
             return Log();
         }
 
+        public string LogPath
+        {
+            get { return Path.Combine(m_szAgentPath, "logs", "EvraLio.txt"); }
+        }
+
         public string Log()
         {
-            string szLogPath = Path.Combine(m_szAgentPath, "logs", "EvraLio.txt");
-            return File.Exists(szLogPath) ? File.ReadAllText(szLogPath) : "";
+            return File.Exists(LogPath) ? File.ReadAllText(LogPath) : "";
         }
 
         /// <summary>Waits at most a minute for the file and returns what it holds, or "".</summary>

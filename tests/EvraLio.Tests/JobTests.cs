@@ -50,11 +50,10 @@ namespace Fenberex.EvraLio.Tests
             {
                 File.Copy(EvraLioRun.ENGINE_PATH, Path.Combine(oRun.m_szAgentPath, "FenbeRexAgentUpgradeEngine.dll"));
                 string szLockPath = Path.Combine(oRun.m_szRoot, "EvraLio.lock");
-                string szLogPath = Path.Combine(oRun.m_szAgentPath, "logs", "EvraLio.txt");
 
                 using (Process oService = oRun.Start("mono-service", "--no-daemon -l:" + szLockPath + " EvraLio.exe /UpgradeService"))
                 {
-                    EvraLioRun.WaitForFile(szLogPath, "Send stop command to the service");
+                    EvraLioRun.WaitForFile(oRun.LogPath, "Send stop command to the service");
                     Process.GetProcessById(int.Parse(File.ReadAllText(szLockPath).Trim())).Kill();
                     oService.WaitForExit(10000);
                 }
