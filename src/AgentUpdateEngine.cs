@@ -55,7 +55,7 @@ namespace Fenberex.EvraLio
                 /// Get Proxy server value
 
                 szProxyServer = (string)SubmitKey.GetValue("ProxyServer");
-                iProxyPort = (int)SubmitKey.GetValue("ProxyPort");
+                iProxyPort = (int)SubmitKey.GetValue("ProxyPort", 0);
 
                 m_oDownloadLib.ServerURL = szServerURL;
                 m_oDownloadLib.ServerProxyURL = szProxyServer;
@@ -149,6 +149,10 @@ namespace Fenberex.EvraLio
 
                 System.Diagnostics.Process upgradeProc =
                             System.Diagnostics.Process.Start(startInfo);
+                if (upgradeProc != null)
+                {
+                    upgradeProc.Dispose();
+                }
             }
             catch(Exception e) 
             {

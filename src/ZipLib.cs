@@ -11,7 +11,7 @@ namespace Fenberex.EvraLio
         public static bool ExtractFile(string a_ZipFilePath, string a_szTargrtPathToExtract)
         {
             bool bRes = true;
-            ZipInputStream ZipIO = new ZipInputStream(new FileStream(a_ZipFilePath, FileMode.Open, FileAccess.Read));
+            using ZipInputStream ZipIO = new ZipInputStream(new FileStream(a_ZipFilePath, FileMode.Open, FileAccess.Read));
             ZipEntry ZipEnt = null;
             string szEntryName = null;
 
@@ -62,6 +62,7 @@ namespace Fenberex.EvraLio
                         break;
                     }
 
+                    Directory.CreateDirectory(Path.GetDirectoryName(szFilePath));
                     using (FileStream writer = File.Create(szFilePath))
                     {
                         StreamUtils.Copy(ZipIO, writer, data);

@@ -55,13 +55,15 @@ namespace Fenberex.EvraLio.Tests
             get { return string.Format("http://127.0.0.1:{0}/agent/submit", Port); }
         }
 
-        public void WriteRegistry(string a_szSubmitURL, string a_szProxyServer = "", int a_iProxyPort = 0)
+        /// <summary>Without a proxy server, neither ProxyServer nor ProxyPort is set, as on an agent that has none.</summary>
+        public void WriteRegistry(string a_szSubmitURL, string a_szProxyServer = null, int a_iProxyPort = 0)
         {
             string szKeyPath = Path.Combine(m_szRoot, "registry", "LocalMachine", "software", "telvero", "agent");
+            string szProxy = a_szProxyServer == null ? "" : string.Format(
+                "<value name=\"ProxyServer\" type=\"string\">{0}</value>\n<value name=\"ProxyPort\" type=\"int\">{1}</value>\n", a_szProxyServer, a_iProxyPort);
             Directory.CreateDirectory(szKeyPath);
             File.WriteAllText(Path.Combine(szKeyPath, "values.xml"), string.Format(
-                "<values>\n<value name=\"SubmitURL\" type=\"string\">{0}</value>\n<value name=\"ProxyServer\" type=\"string\">{1}</value>\n<value name=\"ProxyPort\" type=\"int\">{2}</value>\n</values>\n",
-                a_szSubmitURL, a_szProxyServer, a_iProxyPort));
+                "<values>\n<value name=\"SubmitURL\" type=\"string\">{0}</value>\n{1}</values>\n", a_szSubmitURL, szProxy));
         }
 
         /// <summary>A name ending in '/' is a folder entry, as zip -r stores it.</summary>

@@ -62,10 +62,11 @@ namespace Fenberex.EvraLio.Tests
             {
                 oRun.WriteRegistry(oRun.SubmitURL);
                 oRun.m_aUpdateZip = EvraLioRun.Zip(new Dictionary<string, byte[]> {
-                    { "a/", new byte[0] }, { "a/x.txt", Text("x") }, { "b/", new byte[0] }, { "b/y.txt", Text("y") }, { "top.txt", Text("top") } });
+                    { "a/", new byte[0] }, { "a/c/", new byte[0] }, { "a/x.txt", Text("x") }, { "b/y.txt", Text("y") }, { "top.txt", Text("top") } });
 
                 oRun.Run();
 
+                Assert.True(Directory.Exists(Path.Combine(oRun.m_szUpdatePath, "a", "c")));
                 Assert.Equal("x", File.ReadAllText(Path.Combine(oRun.m_szUpdatePath, "a", "x.txt")));
                 Assert.Equal("y", File.ReadAllText(Path.Combine(oRun.m_szUpdatePath, "b", "y.txt")));
                 Assert.Equal("top", File.ReadAllText(Path.Combine(oRun.m_szUpdatePath, "top.txt")));
