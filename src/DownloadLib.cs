@@ -109,7 +109,7 @@ namespace Fenberex.EvraLio
                     ulSecurityProtocol = (uint)FenbeRexSecurityProtocolType.Ssl3 | (uint)FenbeRexSecurityProtocolType.Tls;
                 }
                 
-                System.Net.ServicePointManager.SecurityProtocol = (SecurityProtocolType)(int)ulSecurityProtocol;
+                System.Net.ServicePointManager.SecurityProtocol = (SecurityProtocolType)ulSecurityProtocol;
             }
             catch (Exception e)
             {
