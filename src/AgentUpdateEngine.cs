@@ -55,7 +55,7 @@ namespace Fenberex.EvraLio
                 /// Get Proxy server value
 
                 szProxyServer = (string)SubmitKey.GetValue("ProxyServer");
-                iProxyPort = (int)SubmitKey.GetValue("ProxyPort", 0);
+                iProxyPort = (int)SubmitKey.GetValue("ProxyPort", DownloadLib.INVALID_PORT_NUMBER);
 
                 m_oDownloadLib.ServerURL = szServerURL;
                 m_oDownloadLib.ServerProxyURL = szProxyServer;
